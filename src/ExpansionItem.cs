@@ -1,0 +1,80 @@
+using System;
+using BepInEx.Logging;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using UnityEngine;
+namespace CartChargingStation;
+internal sealed class ExpansionItem : MonoBehaviour, Photon.Pun.IPunInstantiateMagicCallback
+{
+    internal bool ForSale;
+
+    internal bool Banked;
+
+    internal int PriceK;
+
+    private bool _consumed;
+    internal bool Consume()
+    {
+        // A second call returns false, so Pending is lowered at most once per item.
+        if (_consumed)
+        {
+            return false;
+        }
+        _consumed = true;
+        if (Banked)
+        {
+            RunState.Pending = Math.Max(0, RunState.Pending - 1);
+        }
+        if (Photon.Pun.PhotonNetwork.InRoom && !Photon.Pun.PhotonNetwork.OfflineMode && TryGetComponent<Photon.Pun.PhotonView>(out var component) && component.ViewID > 0)
+        {
+            Photon.Pun.PhotonNetwork.Destroy(component);
+        }
+        else
+        {
+            // Hides the item at once, since Destroy only takes effect at the end of the frame.
+            base.gameObject.SetActive(false);
+            UnityEngine.Object.Destroy(base.gameObject);
+        }
+        return true;
+    }
+    public void OnPhotonInstantiate(Photon.Pun.PhotonMessageInfo info)
+    {
+        object[] instantiationData = info.photonView.InstantiationData;
+        // Needs exactly six entries, with slots 3 to 5 as bool, bool, int. Otherwise the fields
+        // keep their defaults and the item is never tracked.
+        if (instantiationData != null && instantiationData.Length == 6 && instantiationData[3] is bool forSale && instantiationData[4] is bool banked && instantiationData[5] is int price)
+        {
+            ForSale = forSale;
+            Banked = banked;
+            PriceK = price;
+            if (ForSale)
+            {
+                ExpansionShop.TrackSale(this);
+            }
+            ExpansionShop.ProtectBattery(base.gameObject);
+        }
+    }
+    internal void SetPrice(int price)
+    {
+        PriceK = price;
+        if (Plugin.Multiplayer.Invoke() && NetworkSession.CanAct && TryGetComponent<Photon.Pun.PhotonView>(out var component) && component.ViewID > 0)
+        {
+            // Buffered, so players who join later still receive the latest price.
+            component.RPC("ReceiveExpansionPrice", Photon.Pun.RpcTarget.OthersBuffered, price);
+        }
+    }
+    [Photon.Pun.PunRPC]
+    private void ReceiveExpansionPrice(int price, Photon.Pun.PhotonMessageInfo info)
+    {
+        // Only a non-negative price from the master client is accepted, and only for items on
+        // sale.
+        if (ForSale && price >= 0 && info.Sender == Photon.Pun.PhotonNetwork.MasterClient)
+        {
+            PriceK = price;
+        }
+    }
+    private void OnDestroy()
+    {
+        ExpansionShop.UntrackSale(this);
+    }
+}
