@@ -9,7 +9,7 @@ using Photon.Realtime;
 using UnityEngine;
 namespace Photon.Realtime
 {
-    public sealed class Player(int actorNumber) { public readonly int ActorNumber = actorNumber; }
+    public sealed class Player { }
 }
 namespace ExitGames.Client.Photon
 {
@@ -35,7 +35,7 @@ namespace Photon.Pun
     public static class PhotonNetwork
     {
         public static bool InRoom, OfflineMode;
-        public static Player LocalPlayer = new(1), MasterClient = LocalPlayer;
+        public static Player LocalPlayer = new(), MasterClient = LocalPlayer;
         public static bool IsMasterClient => OfflineMode || InRoom && MasterClient == LocalPlayer;
         public static IPunPrefabPool PrefabPool = new DefaultPool();
         public static readonly List<(PhotonView view, string method, object[] parameters)> BufferedRpcs = [];

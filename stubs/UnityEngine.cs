@@ -268,7 +268,7 @@ namespace UnityEngine
     }
     public static class Resources
     {
-        public static readonly Dictionary<string, Object> Assets = [];
+        internal static readonly Dictionary<string, Object> Assets = [];
         public static T Load<T>(string path) where T : Object => Assets.GetValueOrDefault(path) as T;
     }
     /// <summary>The stand-in's frame loop: time, Awake on activation, Start, coroutines, end-of-frame destroys.</summary>

@@ -24,7 +24,7 @@ public class ModTests
     static ExpansionItem[] Shop(bool multiplayer = false, bool inRoom = false, bool master = true)
     {
         RunManager.Multiplayer = multiplayer; PhotonNetwork.InRoom = inRoom;
-        PhotonNetwork.MasterClient = master ? PhotonNetwork.LocalPlayer : new(2);
+        PhotonNetwork.MasterClient = master ? PhotonNetwork.LocalPlayer : new();
         RunManager.ResetProgress(); RunManager.Current = Level.Level; RunManager.ChangeLevel();
         Engine.Run(1.5f);
         return Items();
@@ -232,7 +232,7 @@ public class ModTests
         try { Plugin.Price.Value = 12; }
         finally { Plugin.Price.Value = 7; }
         Assert.Contains(PhotonNetwork.BufferedRpcs, rpc => rpc.view == view && rpc.method == "ReceiveExpansionPrice" && (int)rpc.parameters[0] == 12);
-        PhotonNetwork.MasterClient = new(2);
+        PhotonNetwork.MasterClient = new();
         view.RPC("ReceiveExpansionPrice", RpcTarget.All, 3);
         Assert.Equal(7, view.GetComponent<ExpansionItem>().PriceK);
         PhotonNetwork.MasterClient = PhotonNetwork.LocalPlayer;
