@@ -136,7 +136,6 @@ namespace UnityEngine
             return primitive;
         }
         public Transform transform => (Transform)parts[0];
-        public bool activeSelf => self;
         public bool activeInHierarchy => self && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { self = value; Engine.Wake(this); }
         public Component AddComponent(Type type)
@@ -235,14 +234,14 @@ namespace UnityEngine
     public sealed class MeshRenderer : Component { public Material sharedMaterial; }
     public sealed class Rigidbody : Component { }
     public class Collider : Component { public bool isTrigger; }
-    public sealed class BoxCollider : Collider { public Vector3 size = Vector3.one; }
+    public sealed class BoxCollider : Collider { }
     public struct RaycastHit { public Vector3 point; public Collider collider; }
     public static class Physics
     {
         static IEnumerable<(BoxCollider box, Vector3 min, Vector3 max)> Boxes(int mask, QueryTriggerInteraction triggers) =>
             from box in Object.FindObjectsOfType<BoxCollider>()
             where (mask >> box.gameObject.layer & 1) != 0 && (triggers != QueryTriggerInteraction.Ignore || !box.isTrigger)
-            let half = Vector3.Scale(box.transform.lossyScale, box.size) * .5f
+            let half = box.transform.lossyScale * .5f
             select (box, box.transform.position - half, box.transform.position + half);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
         {
