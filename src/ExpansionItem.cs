@@ -1,10 +1,8 @@
 using System;
-using BepInEx.Logging;
-using ExitGames.Client.Photon;
 using Photon.Pun;
 using UnityEngine;
 namespace CartChargingStation;
-internal sealed class ExpansionItem : MonoBehaviour, Photon.Pun.IPunInstantiateMagicCallback
+internal sealed class ExpansionItem : MonoBehaviour, IPunInstantiateMagicCallback
 {
     internal bool ForSale;
 
@@ -25,19 +23,19 @@ internal sealed class ExpansionItem : MonoBehaviour, Photon.Pun.IPunInstantiateM
         {
             RunState.Pending = Math.Max(0, RunState.Pending - 1);
         }
-        if (Photon.Pun.PhotonNetwork.InRoom && !Photon.Pun.PhotonNetwork.OfflineMode && TryGetComponent<Photon.Pun.PhotonView>(out var component) && component.ViewID > 0)
+        if (PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode && TryGetComponent<PhotonView>(out var component) && component.ViewID > 0)
         {
-            Photon.Pun.PhotonNetwork.Destroy(component);
+            PhotonNetwork.Destroy(component);
         }
         else
         {
             // Hides the item at once, since Destroy only takes effect at the end of the frame.
-            base.gameObject.SetActive(false);
-            UnityEngine.Object.Destroy(base.gameObject);
+            gameObject.SetActive(false);
+            UnityEngine.Object.Destroy(gameObject);
         }
         return true;
     }
-    public void OnPhotonInstantiate(Photon.Pun.PhotonMessageInfo info)
+    public void OnPhotonInstantiate(PhotonMessageInfo info)
     {
         object[] instantiationData = info.photonView.InstantiationData;
         // Needs exactly six entries, with slots 3 to 5 as bool, bool, int. Otherwise the fields
@@ -51,24 +49,24 @@ internal sealed class ExpansionItem : MonoBehaviour, Photon.Pun.IPunInstantiateM
             {
                 ExpansionShop.TrackSale(this);
             }
-            ExpansionShop.ProtectBattery(base.gameObject);
+            ExpansionShop.ProtectBattery(gameObject);
         }
     }
     internal void SetPrice(int price)
     {
         PriceK = price;
-        if (Plugin.Multiplayer.Invoke() && NetworkSession.CanAct && TryGetComponent<Photon.Pun.PhotonView>(out var component) && component.ViewID > 0)
+        if (Plugin.Multiplayer.Invoke() && NetworkSession.CanAct && TryGetComponent<PhotonView>(out var component) && component.ViewID > 0)
         {
             // Buffered, so players who join later still receive the latest price.
-            component.RPC("ReceiveExpansionPrice", Photon.Pun.RpcTarget.OthersBuffered, price);
+            component.RPC("ReceiveExpansionPrice", RpcTarget.OthersBuffered, price);
         }
     }
-    [Photon.Pun.PunRPC]
-    private void ReceiveExpansionPrice(int price, Photon.Pun.PhotonMessageInfo info)
+    [PunRPC]
+    private void ReceiveExpansionPrice(int price, PhotonMessageInfo info)
     {
         // Only a non-negative price from the master client is accepted, and only for items on
         // sale.
-        if (ForSale && price >= 0 && info.Sender == Photon.Pun.PhotonNetwork.MasterClient)
+        if (ForSale && price >= 0 && info.Sender == PhotonNetwork.MasterClient)
         {
             PriceK = price;
         }

@@ -11,10 +11,6 @@ namespace Photon.Realtime
 {
     public sealed class Player { }
 }
-namespace ExitGames.Client.Photon
-{
-    public sealed class Hashtable : Dictionary<object, object> { }
-}
 namespace Photon.Pun
 {
     public enum ViewSynchronization { Off, ReliableDeltaCompressed, Unreliable, UnreliableOnChange }
