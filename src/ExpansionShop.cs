@@ -1,4 +1,3 @@
-using BepInEx;
 using Photon.Pun;
 using System;
 using System.Collections;
@@ -81,8 +80,7 @@ namespace CartChargingStation
         }
         private static void ShopSetup(MonoBehaviour __instance)
         {
-            object shop = _extractShop.GetValue(__instance);
-            if (shop is bool active && active) __instance.StartCoroutine(PlaceShopStock(__instance));
+            if (_extractShop.GetValue(__instance) is bool active && active) __instance.StartCoroutine(PlaceShopStock(__instance));
         }
         private static IEnumerator PlaceShopStock(Component checkout)
         {
@@ -141,7 +139,7 @@ namespace CartChargingStation
             yield return null;
             yield return NetworkSession.WaitForRoom();
             if (anchor == null || !Plugin.Active || !NetworkSession.CanAct) yield break;
-            int scene = (int)SceneManager.GetActiveScene().handle;
+            int scene = SceneManager.GetActiveScene().handle;
             // Both the truck spawn point and the charging station start this coroutine. The scene
             // and generation pair lets pending stock be placed only once per level.
             if (scene == _stockScene && RunState.Generation == _stockGeneration) yield break;
@@ -305,8 +303,7 @@ namespace CartChargingStation
                     // flagged as an extraction. The break adds each item at most once.
                     if (checkoutVolume == null || checkoutVolume != container) {
                         if (container == null) continue;
-                        object insideExtraction = _roomExtraction.GetValue(container);
-                        if (insideExtraction is not bool value || !value) continue; }
+                        if (_roomExtraction.GetValue(container) is not bool value || !value) continue; }
                     items.Add(item); break; }
             }
             return items;
@@ -375,9 +372,8 @@ namespace CartChargingStation
         {
             if (!NetworkSession.Usable || !Plugin.Shop.Invoke() || Cursor.visible ||
                 _local.GetValue(__instance) is not bool local || !local) return;
-            object grabbed = _grabbed.GetValue(__instance);
             // A held object takes priority over the one being looked at.
-            Component target = ((grabbed is bool isGrabbed && isGrabbed) ? _held : _aimed).GetValue(__instance) as Component;
+            Component target = (_grabbed.GetValue(__instance) is bool isGrabbed && isGrabbed ? _held : _aimed).GetValue(__instance) as Component;
             if (target == null || !target.TryGetComponent(out ExpansionItem item) || !item.ForSale) return;
             if (_ui.GetValue(null) is Component display && display != null) _showPrice.Invoke(display, [target, item.PriceK, true, Vector3.zero]);
         }
