@@ -224,7 +224,7 @@ namespace CartChargingStation
             // A lathed Unity cylinder has duplicated seam vertices, so discrete
             // panel faces need an independently generated topology.
             MeshFilter rootFilter = root.GetComponent<MeshFilter>();
-            Mesh capsuleMesh = rootFilter.sharedMesh;
+            Mesh cubeMesh = rootFilter.sharedMesh;
             Material material = root.GetComponent<MeshRenderer>().sharedMaterial;
             // One octagon mesh is built on first use and shared by every battery and its parts.
             Mesh cylinder = _batteryCylinder ??= BuildBatteryCylinder();
@@ -248,11 +248,11 @@ namespace CartChargingStation
                 Part("Terminal ring", cylinder, new(0f, 0f, side * .487f), new(.84f, .84f, .045f), green); }
             Part("Positive terminal", cylinder, new(0f, 0f, -.523f), new(.48f, .48f, .06f), metal);
             Part("Negative contact", cylinder, new(0f, 0f, .515f), new(.64f, .64f, .035f), metal);
-            Part("Battery marking stroke", capsuleMesh, new(0f, .379f, 0f), new(.3f, .025f, .052f), Color.white);
-            Part("Battery marking stem", capsuleMesh, new(0f, .384f, 0f), new(.075f, .025f, .19f), Color.white);
+            Part("Battery marking stroke", cubeMesh, new(0f, .379f, 0f), new(.3f, .025f, .052f), Color.white);
+            Part("Battery marking stem", cubeMesh, new(0f, .384f, 0f), new(.075f, .025f, .19f), Color.white);
             for (int index = 0; index < 4; index++) {
                 Quaternion rotation = Quaternion.Euler(0f, 0f, 45f + index * 90f);
-                Part("Protective rail", capsuleMesh, rotation * (Vector3.up * .447f),
+                Part("Protective rail", cubeMesh, rotation * (Vector3.up * .447f),
                     new(.18f, .13f, .87f), dark, rotation); }
         }
         private static Mesh BuildBatteryCylinder()
