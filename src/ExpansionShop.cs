@@ -21,7 +21,7 @@ namespace CartChargingStation
             _ui = null, _aimed = null, _held = null, _grabbed = null, _local = null, _checkoutState = null;
         static MethodInfo _updateCost = null, _showPrice = null, _indestructible = null;
         static Func<int> _funds = null; static Func<int, int> _setFunds = null;
-        static readonly List<ExpansionItem> Sale = [];
+        internal static readonly List<ExpansionItem> Sale = [];
         static readonly Dictionary<Color, Material> PaintedMaterials = [];
         static Mesh _batteryCylinder = null;
         /// <summary>

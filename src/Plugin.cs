@@ -35,7 +35,7 @@ public sealed class Plugin : BaseUnityPlugin
     }
     private static void Reprice()
     {
-        foreach (ExpansionItem item in FindObjectsOfType<ExpansionItem>()) if (item.ForSale) item.SetPrice(Price.Value);
+        foreach (ExpansionItem item in ExpansionShop.Sale) if (item.ForSale) item.SetPrice(Price.Value);
         if (Shop.Invoke()) ExpansionShop.RefreshPrice();
     }
     internal static Type GameType(string name) =>
