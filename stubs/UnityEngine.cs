@@ -103,21 +103,12 @@ namespace UnityEngine
     }
     public sealed class Mesh : Object
     {
-        public Vector3[] vertices = [], normals = [];
+        public Vector3[] vertices = [];
         public int[] triangles = [];
         public void SetVertices(List<Vector3> list) => vertices = [.. list];
         public void SetTriangles(List<int> list, int submesh) => triangles = [.. list];
-        public void RecalculateNormals()
-        {
-            normals = new Vector3[vertices.Length];
-            for (int i = 0; i < triangles.Length; i += 3)
-            {
-                int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
-                Vector3 face = Vector3.Cross(vertices[b] - vertices[a], vertices[c] - vertices[a]);
-                normals[a] += face; normals[b] += face; normals[c] += face;
-            }
-            for (int i = 0; i < normals.Length; i++) normals[i] = normals[i].normalized;
-        }
+        // Nothing is drawn here, so there are no normals to compute.
+        public void RecalculateNormals() { }
     }
     public sealed class GameObject : Object
     {
